@@ -197,7 +197,7 @@ namespace ValvaRel.Power
         private static Texture2D smooth;
 
         // A sound source on a thing, 3D.
-        public static AudioSource Source(GameObject on, float near, float far)
+        public static AudioSource Source(GameObject on, float near = 0.5f, float far = 10f)
         {
             // Fully 3D with a linear fall-off, so it is silent past far. Doppler is off.
             AudioSource source = on.AddComponent<AudioSource>();

@@ -307,7 +307,7 @@ namespace ValvaRel.Power
         /// A signal port on the item, for a signal cable to join. output marks the source end
         /// (orange); the other is the green port.
         /// </summary>
-        protected Socket AddPort(Vector3 face, Vector3 normal, bool output)
+        protected Socket AddPort(Vector3 face, Vector3 normal, bool output = false)
         {
             // An up direction kept well off the normal.
             Vector3 up = Mathf.Abs(Vector3.Dot(normal.normalized, Vector3.up)) < 0.9f
