@@ -15,7 +15,7 @@ namespace UnityEngine
         static int lastId;
         readonly int id = ++lastId;
         internal bool destroyed;
-        public string name { get; set; } = "";
+        public virtual string name { get; set; } = "";
         public HideFlags hideFlags { get; set; }
         public int GetInstanceID() => id;
         /// <summary>The native pointer an Il2Cpp object carries; here its id.</summary>
@@ -101,6 +101,7 @@ namespace UnityEngine
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject.transform;
+        public override string name { get => gameObject.name; set => gameObject.name = value; }
         internal virtual void Added() { }
         internal virtual void Removed() { destroyed = true; }
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
