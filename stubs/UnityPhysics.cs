@@ -15,7 +15,6 @@ namespace UnityEngine
     {
         public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
-        public Vector3 angularVelocity { get; set; }
         public bool isKinematic { get; set; }
         public int solverIterations { get; set; } = 6;
         public int solverVelocityIterations { get; set; } = 1;

@@ -36,12 +36,10 @@ namespace UnityEngine
     public class LineRenderer : Renderer
     {
         Vector3[] points = new Vector3[0];
-        public bool useWorldSpace { get; set; } = true;
         public float startWidth { get; set; }
         public float endWidth { get; set; }
         public int positionCount { get => points.Length; set => System.Array.Resize(ref points, value); }
         public void SetPosition(int i, Vector3 at) => points[i] = at;
-        public Vector3 GetPosition(int i) => points[i];
     }
 
     public class Material : Object
@@ -62,15 +60,12 @@ namespace UnityEngine
             globalIlluminationFlags = source.globalIlluminationFlags;
         }
 
-        public Color color { get => GetColor("_Color"); set => SetColor("_Color", value); }
-        public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public bool HasProperty(string property) => System.Array.IndexOf(shader, property) >= 0;
         public void SetTexture(string property, Texture t) => values[property] = t;
         public void SetColor(string property, Color c) => values[property] = c;
         public void SetFloat(string property, float f) => values[property] = f;
         public Texture GetTexture(string property) => values.TryGetValue(property, out var v) ? v as Texture : null;
         public Color GetColor(string property) => values.TryGetValue(property, out var v) && v is Color c ? c : Color.white;
-        public float GetFloat(string property) => values.TryGetValue(property, out var v) && v is float f ? f : 0f;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
         public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
     }
@@ -140,7 +135,6 @@ namespace UnityEngine
                 data = new float[lengthSamples * channels] };
 
         public bool SetData(float[] from, int offset) { System.Array.Copy(from, 0, data, offset, System.Math.Min(from.Length, data.Length - offset)); return true; }
-        public bool GetData(float[] into, int offset) { System.Array.Copy(data, offset, into, 0, System.Math.Min(into.Length, data.Length - offset)); return true; }
     }
 
     public class AudioSource : Behaviour
@@ -156,10 +150,8 @@ namespace UnityEngine
         public float dopplerLevel { get; set; } = 1f;
         public AudioRolloffMode rolloffMode { get; set; }
         public bool isPlaying { get; private set; }
-        /// <summary>The last clip played once, for whoever listens in on the host.</summary>
-        public AudioClip lastOneShot { get; private set; }
         public void Play() => isPlaying = true;
         public void Stop() => isPlaying = false;
-        public void PlayOneShot(AudioClip one, float volumeScale = 1f) => lastOneShot = one;
+        public void PlayOneShot(AudioClip one, float volumeScale = 1f) { }
     }
 }

@@ -101,7 +101,7 @@ public class PropsTests : World
     }
 
     [Fact]
-    public void NoHandleIsMadeWithoutASolidColliderAndTheItemFallsBack()
+    public void NoHandleIsMadeWithoutASolidColliderOfTheBody()
     {
         var body = Thing(new Vector3(0f, 10f, 0f));
         Assert.Null(Handles.Sliding(body, body.transform, Vector3.zero, Vector3.up, Vector3.right, 0.02f, 0.05f,
