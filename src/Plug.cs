@@ -37,9 +37,13 @@ public class Plug
         this.shape = shape;
         this.frame = frame;
         body = owner.body;
-        if (!widened) hold = new HandHold(body, frame, shape.gripAt, colliders, () => HandHold.PlugDepth, () => HandHold.PlugTilt);
+        if (!widened) hold = OldGrip(body, frame, shape, colliders);
         sound = ElectricAssets.Source(body.gameObject);
     }
+
+    /// <summary>The old grip, at the menu's plug depth and tilt.</summary>
+    private static HandHold OldGrip(Rigidbody body, Transform frame, PlugShape shape, List<Collider> colliders) =>
+        new HandHold(body, frame, shape.gripAt, colliders, () => HandHold.PlugDepth, () => HandHold.PlugTilt);
 
     private Plug(PowerItem owner, PlugShape shape)
     {
@@ -79,7 +83,7 @@ public class Plug
         if (Handles.Fixed(rb, frame, shape.gripAt, Vector3.forward, Vector3.up, shape.gripRadius, shape.gripHalf, colliders) != null)
             shell.HideBallGrip();
         else
-            hold = new HandHold(rb, frame, shape.gripAt, colliders, () => HandHold.PlugDepth, () => HandHold.PlugTilt);
+            hold = OldGrip(rb, frame, shape, colliders);
         sound = ElectricAssets.Source(prop);
         cable = new Cable(ownerBody, ownerFrame, from, rb, frame, shape.tail, material);
     }

@@ -63,13 +63,13 @@ public class PropShell
         foreach (var collider in parts.GetComponentsInChildren<Collider>())
         {
             if (!collider.enabled || collider.isTrigger) continue;
-            float v = collider is BoxCollider box ? box.size.x * box.size.y * box.size.z
-                : collider is SphereCollider ball ? 4.19f * ball.radius * ball.radius * ball.radius
-                : collider is CapsuleCollider capsule ? Mathf.PI * capsule.radius * capsule.radius * capsule.height
-                : 0f;
-            Vector3 centre = collider is BoxCollider b ? b.center
-                : collider is SphereCollider s ? s.center
-                : collider is CapsuleCollider c ? c.center : Vector3.zero;
+            var (v, centre) = collider switch
+            {
+                BoxCollider box => (box.size.x * box.size.y * box.size.z, box.center),
+                SphereCollider ball => (4.19f * ball.radius * ball.radius * ball.radius, ball.center),
+                CapsuleCollider capsule => (Mathf.PI * capsule.radius * capsule.radius * capsule.height, capsule.center),
+                _ => (0f, Vector3.zero),
+            };
             sum += collider.transform.TransformPoint(centre) * v;
             volume += v;
         }
