@@ -130,13 +130,11 @@ namespace BoneLib.BoneMenu
         /// <summary>The element at a path of names below this page, such as "Electricity/Spawn/Lamp"; null where none.</summary>
         public Element Find(string path)
         {
-            var page = this;
-            var names = path.Split('/');
-            for (int i = 0; i < names.Length; i++)
+            foreach (var element in Elements)
             {
-                var element = page?.Elements.Find(e => e.ElementName == names[i]);
-                if (element == null || i == names.Length - 1) return element;
-                page = (element as PageLinkElement)?.Page;
+                if (path == element.ElementName) return element;
+                if (element is PageLinkElement link && path.StartsWith(element.ElementName + "/")
+                    && link.Page.Find(path.Substring(element.ElementName.Length + 1)) is Element found) return found;
             }
             return null;
         }
