@@ -31,9 +31,7 @@ public class Bulb : PowerItem
         shell.RecalculateMass();
         if (Model(frame, "bulb", ElectricAssets.Lit(shell.template, "bulb")) == null)
             MelonLogger.Warning("Bulb model is missing (packed in the mod: electric/bulb.mesh)");
-        bool widened = Handles.Fixed(body, frame, PlugShape.Power.gripAt, Vector3.forward, Vector3.up,
-            PlugShape.Power.gripRadius, PlugShape.Power.gripHalf, colliders) != null;
-        if (widened) shell.HideBallGrip();
+        bool widened = Plug.Widen(body, shell, frame, PlugShape.Power, colliders);
 
         feed = new Plug(this, PlugShape.Power, frame, colliders, widened);
         plugs.Add(feed);

@@ -41,6 +41,15 @@ public class Plug
         sound = ElectricAssets.Source(body.gameObject);
     }
 
+    /// <summary>A fixed handle around the shape's grip, with the ball grip hidden; false where none can be made.</summary>
+    public static bool Widen(Rigidbody body, PropShell shell, Transform frame, PlugShape shape, List<Collider> colliders)
+    {
+        bool widened = Handles.Fixed(body, frame, shape.gripAt, Vector3.forward, Vector3.up, shape.gripRadius,
+            shape.gripHalf, colliders) != null;
+        if (widened) shell.HideBallGrip();
+        return widened;
+    }
+
     /// <summary>The old grip, at the menu's plug depth and tilt.</summary>
     private static HandHold OldGrip(Rigidbody body, Transform frame, PlugShape shape, List<Collider> colliders) =>
         new HandHold(body, frame, shape.gripAt, colliders, () => HandHold.PlugDepth, () => HandHold.PlugTilt);
@@ -80,10 +89,7 @@ public class Plug
         shell.RecalculateMass();
         var model = ElectricAssets.Mesh(shape.model);
         if (model != null) PropShell.MakeMesh(frame, Vector3.zero, model, material, shell.layer);
-        if (Handles.Fixed(rb, frame, shape.gripAt, Vector3.forward, Vector3.up, shape.gripRadius, shape.gripHalf, colliders) != null)
-            shell.HideBallGrip();
-        else
-            hold = OldGrip(rb, frame, shape, colliders);
+        if (!Widen(rb, shell, frame, shape, colliders)) hold = OldGrip(rb, frame, shape, colliders);
         sound = ElectricAssets.Source(prop);
         cable = new Cable(ownerBody, ownerFrame, from, rb, frame, shape.tail, material);
     }

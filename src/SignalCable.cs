@@ -26,11 +26,9 @@ public class SignalCable : PowerItem
         if (Model(frame, "connector", material) == null)
             MelonLogger.Warning("Signal connector model is missing (packed in the mod: electric/connector.mesh)");
 
-        bool widened = Handles.Fixed(body, frame, PlugShape.Signal.gripAt, Vector3.forward, Vector3.up,
-            PlugShape.Signal.gripRadius, PlugShape.Signal.gripHalf, colliders) != null;
         // Once the fixed handle is in place, the ball grip is hidden so that only the handle is
         // grabbed.
-        if (widened) shell.HideBallGrip();
+        bool widened = Plug.Widen(body, shell, frame, PlugShape.Signal, colliders);
 
         first = new Plug(this, PlugShape.Signal, frame, colliders, widened);
         plugs.Add(first);
