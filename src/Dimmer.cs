@@ -53,9 +53,7 @@ public class Dimmer : PowerItem
 
     public override void Tick(float dt)
     {
-        var hand = HoldingHand();
-        float pull = hand != null && hand.Controller != null ? hand.Controller._primaryAxis : 0f;
-        if (pull > (held > 0f ? 0.4f : 0.75f))
+        if (TriggerHeld(HoldingHand(), held > 0f))
         {
             held += dt;
             if (held > Tap)

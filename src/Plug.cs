@@ -105,10 +105,8 @@ public class Plug
         if (body == null) return;
         cable?.Tick();
         hold?.Tick(dt);
-        var hand = HandHold.HandOn(body);
-        float pull = hand != null && hand.Controller != null ? hand.Controller._primaryAxis : 0f;
         bool was = triggerWas;
-        triggerWas = pull > (was ? 0.4f : 0.75f);
+        triggerWas = PowerItem.TriggerHeld(HandHold.HandOn(body), was);
         if (!triggerWas || was) return;
         if (socket != null) Unplug(true);
         else

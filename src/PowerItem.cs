@@ -160,13 +160,19 @@ namespace ValvaRel.Power
 
         protected bool TriggerPulled(Hand hand)
         {
-            float pull = hand != null && hand.Controller != null ? hand.Controller._primaryAxis : 0f;
             bool was = triggerWas;
-            // Hysteresis: a pull counts past 0.75 and is released only below 0.4, so a trigger
-            // resting near one value does not flicker.
-            triggerWas = pull > (was ? 0.4f : 0.75f);
+            triggerWas = TriggerHeld(hand, was);
             // True only on the frame the pull starts.
             return triggerWas && !was;
+        }
+
+        /// <summary>Whether the hand's trigger is held, given whether it was.</summary>
+        public static bool TriggerHeld(Hand hand, bool was)
+        {
+            float pull = hand != null && hand.Controller != null ? hand.Controller._primaryAxis : 0f;
+            // Hysteresis: a pull counts past 0.75 and is released only below 0.4, so a trigger
+            // resting near one value does not flicker.
+            return pull > (was ? 0.4f : 0.75f);
         }
 
         bool buttonWas;
