@@ -78,7 +78,8 @@ public class Plug
     private void Came(GameObject prop, Rigidbody ownerBody, Transform ownerFrame, Vector3 from, Material material)
     {
         var rb = prop.GetComponent<Rigidbody>();
-        if (!waiting || rb == null) return;
+        // A prop that comes after the wait is left as it is: its plug has been given up.
+        if (!waiting || NeverCame || rb == null) return;
         waiting = false;
         body = rb;
         shell = new PropShell(prop, rb, shape.gripScale, shape.mass, "ValneLioPlug");
