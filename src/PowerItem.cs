@@ -30,7 +30,7 @@ namespace ValvaRel.Power
             // gives 1.
             Colour = ((colour % ElectricAssets.Colours.Length) + ElectricAssets.Colours.Length)
                    % ElectricAssets.Colours.Length;
-            PropShell.SetColor(cordMaterial, ElectricAssets.Colours[Colour].Item2);
+            PropShell.SetColor(cordMaterial, ElectricAssets.Colours[Colour].Colour);
             foreach (var material in tinted)
                 ElectricAssets.Repaint(material, Colour);
         }
@@ -67,7 +67,7 @@ namespace ValvaRel.Power
             layer = shell.layer;
             // A new prop's cord takes the colour chosen for new cords.
             Colour = PowerManager.ColourForNew();
-            cordMaterial = ElectricAssets.CordMaterial(shell.template, ElectricAssets.Colours[Colour].Item2);
+            cordMaterial = ElectricAssets.CordMaterial(shell.template, ElectricAssets.Colours[Colour].Colour);
         }
 
         /// <summary>

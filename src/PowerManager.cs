@@ -133,8 +133,8 @@ namespace ValvaRel.Power
                 // Copied per pass so each menu button sets its own index, not the final value of
                 // i.
                 int index = i;
-                colours.CreateFunction("New cords: " + ElectricAssets.Colours[i].Item1,
-                    ElectricAssets.Colours[i].Item2, () => { NewColour = index; EachDifferent = false; });
+                colours.CreateFunction("New cords: " + ElectricAssets.Colours[i].Name,
+                    ElectricAssets.Colours[i].Colour, () => { NewColour = index; EachDifferent = false; });
             }
 
             var cords = page.CreatePage("Cords and plugs", Color.white);
