@@ -137,10 +137,10 @@ namespace ValvaRel.Power
                 // The band is a square, a width/8 side, in the top-left corner (Unity rows count
                 // up from the bottom). For example, a 512-wide texture gets a 64x64 square.
                 int band = source.width / 8;
-                Color colour_ = Colours[colour].Colour;
+                Color shade = Colours[colour].Colour;
                 for (int y = source.height - band; y < source.height; y++)
                     for (int x = 0; x < band; x++)
-                        made.SetPixel(x, y, colour_);
+                        made.SetPixel(x, y, shade);
                 made.Apply();
                 // Only a copy that was made gets cached, so a failure is tried again on the next
                 // call.
