@@ -49,25 +49,25 @@ namespace ValvaRel.Power
             if (small)
             {
                 // A frame of its own, tilted with the handle.
-                GameObject fr = new GameObject("ValneLioMagnetOrigin");
-                fr.layer = layer;
-                frame = fr.transform;
+                GameObject origin = new GameObject("ValneLioMagnetOrigin");
+                origin.layer = layer;
+                frame = origin.transform;
                 frame.SetParent(shell.parts, false);
                 Collider grip = Box(Vector3.zero, new Vector3(0.032f, 0.11f, 0.042f),
                     Quaternion.Euler(-14f, 0f, 0f));
                 Collider trigger = Capsule(new Vector3(0f, 0.07f, -0.01f), 0.03f, 0.15f, 2);
                 Capsule(new Vector3(0f, 0.07f, 0.1f), 0.05f, 0.1f, 2);
                 shell.RecalculateMass();
-                bool adv = Handles.Fixed(body, frame, Vector3.zero,
+                bool handled = Handles.Fixed(body, frame, Vector3.zero,
                     Quaternion.Euler(-14f, 0f, 0f) * Vector3.up, Vector3.forward,
                     0.018f, 0.035f, new List<Collider> { grip }) != null;
                 Handles.Sliding(body, frame, new Vector3(0f, 0.07f, -0.02f),
                     Vector3.forward, Vector3.up, 0.03f, 0.04f, new List<Collider> { trigger });
-                if (adv) shell.HideBallGrip();
+                if (handled) shell.HideBallGrip();
                 if (Model(frame, "magnet_small", made) == null)
                     MelonLoader.MelonLogger.Warning(
                         "Small electromagnet model is missing (packed in the mod: electric/magnet_small.mesh)");
-                if (!adv)
+                if (!handled)
                     hold = new HandHold(body, frame, Vector3.zero, colliders,
                         () => 1f, () => 0f);
                 // Low down the handle, facing down.
@@ -134,8 +134,8 @@ namespace ValvaRel.Power
         private static bool Own(Rigidbody thing)
         {
             foreach (PowerItem item in PowerManager.Items)
-                foreach (Plug done in item.plugs)
-                    if (done.body == thing) return true;
+                foreach (Plug plug in item.plugs)
+                    if (plug.body == thing) return true;
             return false;
         }
 
@@ -173,9 +173,9 @@ namespace ValvaRel.Power
                     if (Metallic(name)) { yes = true; break; }
                 }
                 if (!yes)
-                    foreach (Collider every in thing.GetComponentsInChildren<Collider>())
-                        if (every != null && every.sharedMaterial != null
-                            && Metallic(every.sharedMaterial.name))
+                    foreach (Collider collider in thing.GetComponentsInChildren<Collider>())
+                        if (collider != null && collider.sharedMaterial != null
+                            && Metallic(collider.sharedMaterial.name))
                         { yes = true; break; }
             }
             catch { }
@@ -244,12 +244,12 @@ namespace ValvaRel.Power
             dt *= 2f;
             // Forget the joints that have broken.
             List<System.IntPtr> gone = null;
-            foreach (System.Collections.Generic.KeyValuePair<System.IntPtr, ConfigurableJoint> combine in stuck)
-                if (combine.Value == null)
-                    (gone ??= new List<System.IntPtr>()).Add(combine.Key);
+            foreach (KeyValuePair<System.IntPtr, ConfigurableJoint> held in stuck)
+                if (held.Value == null)
+                    (gone ??= new List<System.IntPtr>()).Add(held.Key);
             if (gone != null)
-                foreach (System.IntPtr name in gone)
-                    stuck.Remove(name);
+                foreach (System.IntPtr pointer in gone)
+                    stuck.Remove(pointer);
             Vector3 source = frame.TransformPoint(face);
             Vector3 forwards = frame.TransformDirection(facing);
             // What it can reach: a sphere out in front of the face.
