@@ -73,7 +73,7 @@ public class PowerStrip : PowerItem
             if (wanted == On) return;
             On = wanted;
             Rock();
-            ElectricAssets.Play(sound, "switch", Mass);
+            ElectricAssets.Play(sound, "switch", 0.7f);
         }));
         list.Add(Control("Power", () => Level(0), null));
     }
@@ -87,7 +87,7 @@ public class PowerStrip : PowerItem
             // colour instead.
             On = !On;
             Rock();
-            ElectricAssets.Play(sound, "switch", Mass);
+            ElectricAssets.Play(sound, "switch", 0.7f);
         }
         if (ButtonPressed(handed)) NextColour();
 

@@ -84,7 +84,7 @@ public class WarningLight : PowerItem
         glow.enabled = false;
 
         sound = ElectricAssets.Source(body.gameObject);
-        alarm = Loop(parent, "beacon_alarm", Mass, 20f);
+        alarm = Loop(parent, "beacon_alarm", 0.6f, 20f);
         whir = Loop(parent, "beacon_whir", 0.2f, 4f);
     }
 
@@ -117,7 +117,7 @@ public class WarningLight : PowerItem
             var wanted = value > 0.5f;
             if (wanted == On) return;
             On = wanted;
-            ElectricAssets.Play(sound, "switch", Mass);
+            ElectricAssets.Play(sound, "switch", 0.6f);
         }));
         list.Add(Control("Power", () => Fed(0), null));
     }
@@ -128,7 +128,7 @@ public class WarningLight : PowerItem
         if (TriggerPulled(handed))
         {
             On = !On;
-            ElectricAssets.Play(sound, "switch", Mass);
+            ElectricAssets.Play(sound, "switch", 0.6f);
         }
         if (ButtonPressed(handed)) NextColour();
 
@@ -140,9 +140,9 @@ public class WarningLight : PowerItem
         var emits = bright > 0.01f;
         foreach (var beam in beams) { beam.enabled = emits; beam.intensity = Brightness * bright; }
         glow.enabled = emits;
-        glow.intensity = Mass * bright;
-        // The whir's pitch rises with brightness, from Mass (0.6) unlit to 1.0 at full brightness.
-        Sound(whir, emits ? 0.35f * bright : 0f, Mass + 0.4f * bright);
+        glow.intensity = 0.6f * bright;
+        // The whir's pitch rises with brightness, from 0.6 unlit to 1.0 at full brightness.
+        Sound(whir, emits ? 0.35f * bright : 0f, 0.6f + 0.4f * bright);
         // The alarm is silent until brightness passes 0.3 and reaches full volume at 1. For
         // example, at a brightness of 0.65 it plays at half of AlarmVolume.
         Sound(alarm, emits && Alarm ? Mathf.Clamp01(AlarmVolume) * Mathf.Clamp01((bright - 0.3f) / 0.7f) : 0f, 1f);
