@@ -114,7 +114,7 @@ namespace ValvaRel.Power
                 Spawnables.Add(kind, Describe(kind),
                     (prop, body) => Build(captured, prop, body),
                     barcode => Barcodes[captured] = barcode,
-                    model == null ? (Func<Mesh>)null : () => ElectricAssets.Mesh(model));
+                    model == null ? null : () => ElectricAssets.Mesh(model));
             }
 
             var page = root.CreatePage("Electricity", new Color(1f, 0.85f, 0.2f));
@@ -224,7 +224,7 @@ namespace ValvaRel.Power
             // spawning.
             try
             {
-                PowerItem item = kind == "Generator" ? (PowerItem)new Generator(prop, body)
+                PowerItem item = kind == "Generator" ? new Generator(prop, body)
                                : kind == "Power Strip" ? new PowerStrip(prop, body)
                                : kind == "Extension Cord" ? new ExtensionCord(prop, body)
                                : kind == "Dimmer" ? new Dimmer(prop, body)
